@@ -3,7 +3,6 @@ using cz.belletix.db.Mapping;
 using cz.belletix.isor.BaseObjects;
 using System;
 using System.Data;
-using Utils;
 
 namespace cz.belletix.isor.Covenants
 {

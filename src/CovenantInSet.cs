@@ -285,7 +285,7 @@ namespace cz.belletix.isor.Covenants
             ParameterCollection pc = new ParameterCollection(DB);
             pc.AddLong("IDCOV", idCovenant);
             pc.AddLong("IDSET", idCovenantSet);
-            pc.AddLong("ISINTERNAL", isInternal);
+            pc.AddString("ISINTERNAL", isInternal ? "Y" : "N");
 
             DataTable dt = DB.GetDataTable(query, pc);
 

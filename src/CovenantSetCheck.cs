@@ -1,6 +1,5 @@
 using cz.belletix.db;
 using cz.belletix.db.Mapping;
-using cz.belletix.isor.Admin;
 using System;
 using System.Collections;
 using System.Data;
