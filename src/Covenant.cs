@@ -275,7 +275,7 @@ namespace cz.belletix.isor.Covenants
             }
             catch (Exception e)
             {
-                try { DB.RollbackTransaction(); } catch { }
+                try { if (locBeginTransaction) { DB.RollbackTransaction(); } } catch { }
                 mLastError = e; return -1001;
             }
         }

@@ -223,7 +223,8 @@ namespace cz.belletix.isor.Covenants
                 // kept in mLastError.
                 try
                 {
-                    DB.RollbackTransaction();
+                    if (transaction)
+                        DB.RollbackTransaction();
                 }
                 catch
                 {

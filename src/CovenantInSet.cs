@@ -267,7 +267,7 @@ namespace cz.belletix.isor.Covenants
             }
             catch (Exception e)
             {
-                try { DB.RollbackTransaction(); } catch { }
+                try { if (locBeginTransaction) { DB.RollbackTransaction(); } } catch { }
                 // On failure the exception is kept in mLastError and -1001 is returned instead of
                 // an ID.
                 mLastError = e; return -1001;

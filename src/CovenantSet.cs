@@ -355,8 +355,8 @@ namespace cz.belletix.isor.Covenants
 		}
 		/// <summary>
 		/// Nothing is written and 0 is returned when there is no change and saveAlways is false. On
-		/// failure the transaction is rolled back, the exception is kept in mLastError, and -1001
-		/// is returned.
+		/// failure the transaction this call opened is rolled back, the exception is kept in
+		/// mLastError, and -1001 is returned.
 		/// </summary>
 		public override long Save(bool saveAlways, long iDUser)
 		{
@@ -392,7 +392,7 @@ namespace cz.belletix.isor.Covenants
 			{
 				try
 				{
-					DB.RollbackTransaction();
+					if(started) DB.RollbackTransaction();
 				}
 				catch { }
 				mLastError = e;
@@ -514,7 +514,7 @@ namespace cz.belletix.isor.Covenants
 					{
 						c = new CovenantSet(DB,CodeLanguage,id);
 						c.ValidTo = ((DateTime)ValidFrom).AddDays(-1);
-						c.Save(iDUser);
+						c.MinusCheck(c.Save(iDUser));
 					}
 				}
 
@@ -522,7 +522,7 @@ namespace cz.belletix.isor.Covenants
 				// stores the FINISHED state.
 				StateCode = "FINISHED";
 
-				mID = Save(iDUser);
+				MinusCheck(Save(iDUser));
 				if(started) DB.CommitTransaction();
 				mIsChanged = false;
 				SetLog("Dokončení CovenantSet",iDUser,"",ID);
@@ -532,7 +532,7 @@ namespace cz.belletix.isor.Covenants
 			{
 				try
 				{
-					DB.RollbackTransaction();
+					if(started) DB.RollbackTransaction();
 				}
 				catch{}
 				mLastError = e;
@@ -623,7 +623,7 @@ namespace cz.belletix.isor.Covenants
 
                     DB.ExecuteProcedure("PAC_PARTNER_FUSION.FusionByCovenantSet", pars);
 
-                    DB.CommitTransaction();
+                    if(started) DB.CommitTransaction();
                 }
             
 				if(started) DB.CommitTransaction();		
@@ -633,7 +633,7 @@ namespace cz.belletix.isor.Covenants
 			{
 				try
 				{
-					DB.RollbackTransaction();
+					if(started) DB.RollbackTransaction();
 				}
 				catch{}
 				mLastError = e;

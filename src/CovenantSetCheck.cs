@@ -129,7 +129,7 @@ namespace cz.belletix.isor.Covenants
         }
         /// <summary>
         /// Same save pattern as CovenantSet: 0 when unchanged and not forced, and -1001 with
-        /// mLastError set after a rollback on failure.
+        /// mLastError set on failure, after a rollback of the transaction this call opened.
         /// </summary>
         public override long Save(bool saveAlways, long iDUser)
         {
@@ -152,7 +152,7 @@ namespace cz.belletix.isor.Covenants
             {
                 try
                 {
-                    DB.RollbackTransaction();
+                    if (started) DB.RollbackTransaction();
                 }
                 catch { }
                 mLastError = e;

@@ -31,7 +31,7 @@ namespace cz.belletix.db
         public DataTable GetDataTable(string sql, ParameterCollection pars)
         {
             DataTable dt = new DataTable();
-            new NpgsqlDataAdapter(CreateCommand(sql, pars)).Fill(dt);
+            Run(() => new NpgsqlDataAdapter(CreateCommand(sql, pars)).Fill(dt));
             return dt;
         }
 
@@ -40,7 +40,7 @@ namespace cz.belletix.db
         /// </summary>
         public int ExecuteNonQuery(string sql, ParameterCollection pars)
         {
-            return CreateCommand(sql, pars).ExecuteNonQuery();
+            return Run(() => CreateCommand(sql, pars).ExecuteNonQuery());
         }
 
         /// <summary>
@@ -86,6 +86,28 @@ namespace cz.belletix.db
             {
                 mTransaction.Rollback();
                 mTransaction = null;
+            }
+        }
+
+        /// <summary>
+        /// Runs one statement. Inside a transaction a failed statement is undone alone, as on
+        /// Oracle, so the transaction stays open for its owner to commit or roll back.
+        /// </summary>
+        private int Run(Func<int> statement)
+        {
+            if (mTransaction == null)
+                return statement();
+            mTransaction.Save("STATEMENT");
+            try
+            {
+                int result = statement();
+                mTransaction.Release("STATEMENT");
+                return result;
+            }
+            catch
+            {
+                mTransaction.Rollback("STATEMENT");
+                throw;
             }
         }
 

@@ -223,7 +223,8 @@ namespace cz.belletix.isor.Covenants
                 {
                     // Rollback errors are swallowed so the original exception is the one kept in
                     // mLastError.
-                    DB.RollbackTransaction();
+                    if (transaction)
+                        DB.RollbackTransaction();
                 }
                 catch { }
                 mLastError = ex;

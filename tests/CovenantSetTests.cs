@@ -106,12 +106,21 @@ namespace cz.belletix.isor.Covenants.Tests
         }
 
         [Fact]
-        public void FinishWithoutValidFromFails()
+        public void FinishFailsWithoutValidFromOrWhenAnOverlappingSetIsNotEnded()
         {
             CovenantSet set = TestDb.NewSet(db, TestDb.NewId(db), null, null, "INPROCESS");
 
             Assert.Equal(-1001, set.Finish(TestDb.User));
             Assert.Equal("INPROCESS", new CovenantSet(db, "EN", set.ID).StateCode);
+
+            TestDb.NewSet(db, set.IdPartner, Jan2025, new DateTime(2026, 12, 31), "FINISHED");
+            set.ValidFrom = Jan2025;
+            set.Save(TestDb.User);
+            db.BeginTransaction();
+            db.ExecuteNonQuery("ALTER TABLE COVENANTSET ADD CONSTRAINT REFUSE CHECK (VALIDTO >= VALIDFROM) NOT VALID", new ParameterCollection(db));
+            Assert.Equal(-1001, set.Finish(TestDb.User));
+            Assert.Equal("INPROCESS", new CovenantSet(db, "EN", set.ID).StateCode);
+            db.RollbackTransaction();
         }
 
         [Fact]
@@ -148,6 +157,11 @@ namespace cz.belletix.isor.Covenants.Tests
             CovenantSet moved = new CovenantSet(db, "EN", set.Clone(TestDb.User, successor));
             Assert.Equal(successor, moved.IdPartner);
             Assert.Equal("INPROCESS", moved.StateCode);
+
+            db.BeginTransaction();
+            long rolledBack = set.Clone(TestDb.User, successor);
+            db.RollbackTransaction();
+            Assert.False(new CovenantSet(db, "EN").Load(rolledBack));
         }
     }
 }

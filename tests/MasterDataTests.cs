@@ -143,5 +143,27 @@ namespace cz.belletix.isor.Covenants.Tests
             unit.MinusCheck(0);
             Assert.NotNull(new Unit(db, "EN", id).Code);
         }
+
+        [Fact]
+        public void RefusedSaveLeavesTheCallersTransactionToTheCaller()
+        {
+            db.BeginTransaction();
+            Unit unit = new Unit(db, "EN");
+            unit.Code = TestDb.NewCode("U");
+            unit.Save(TestDb.User);
+            CovenantInSet covenantInSet = new CovenantInSet(db, "EN");
+            covenantInSet.Include = "YES";
+            CovenantCheck check = new CovenantCheck(db, "EN");
+            check.Fulfils = "YES";
+            CovenantSetCheck setCheck = new CovenantSetCheck(db, "EN");
+            setCheck.Fulfils = "YES";
+
+            Assert.Equal(new long[] { -1001, -1001, -1001, -1001, -1001, -1001 }, new[] {
+                new Unit(db, "EN").Save(true, TestDb.User), new Scale(db, "EN").Save(true, TestDb.User),
+                new Covenant(db, "EN").Save(true, TestDb.User), covenantInSet.Save(TestDb.User),
+                check.Save(TestDb.User), setCheck.Save(TestDb.User) });
+            db.CommitTransaction();
+            Assert.Equal(unit.ID, Unit.GetIdUnitByCode(db, unit.Code));
+        }
     }
 }
