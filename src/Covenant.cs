@@ -211,8 +211,7 @@ namespace cz.belletix.isor.Covenants
             // Returns -1 both when no covenant has the code and when several have it.
             if (dt.Rows.Count == 1)
             {
-                long idCovenant = Convert.ToInt64(dt.Rows[0]["IDCOVENANT"]);
-                return idCovenant;
+                return Convert.ToInt64(dt.Rows[0]["IDCOVENANT"]);
             }
             else
             {

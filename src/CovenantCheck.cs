@@ -307,7 +307,7 @@ namespace cz.belletix.isor.Covenants
                     checkLine = "2";
                     // převede symboly z SymboleTable do Hashtable požadované jako seznam proměnných pro EvaluateExpression
                     Hashtable variables = new Hashtable();
-                    System.Collections.IEnumerator variableEnumerator = expInfo.SymbolTable.Keys.GetEnumerator();
+                    IEnumerator variableEnumerator = expInfo.SymbolTable.Keys.GetEnumerator();
                     variableEnumerator.Reset();
                     checkLine = "3";
                     while (variableEnumerator.MoveNext())
@@ -461,10 +461,9 @@ namespace cz.belletix.isor.Covenants
                 Fulfils = FULFILS_NO;
             this.mCheckLog += " | Fulfils=" + Fulfils;
             // nastav frekventovanost
-            string temp = string.Empty;
             // The frequency status copies Fulfils only when the check falls within the frequency
             // period and IncludeInCalculation is exactly "Y"; otherwise it is F.
-            if (cis.IsInFrequency(busYearStart, dataEndDate, out temp) && IncludeInCalculation == "Y")
+            if (cis.IsInFrequency(busYearStart, dataEndDate, out _) && IncludeInCalculation == "Y")
                 FulfilsInFrequency = Fulfils;
             else
                 FulfilsInFrequency = FULFILS_NOT_IN_FREQUENCY;

@@ -291,8 +291,7 @@ namespace cz.belletix.isor.Covenants
 
             if (dt.Rows.Count == 1)
             {
-                long IDCovenantInSet = Convert.ToInt64(dt.Rows[0]["IDCOVENANTINSET"]);
-                return Load(IDCovenantInSet);
+                return Load(Convert.ToInt64(dt.Rows[0]["IDCOVENANTINSET"]));
             }
             else
             {
@@ -363,7 +362,7 @@ namespace cz.belletix.isor.Covenants
         private bool IsLastDayInMonth(DateTime d)
         {
             // True when the next day falls in another month.
-            return d.AddDays(1).Month == d.Month ? false : true;
+            return d.AddDays(1).Month != d.Month;
         }
 
         private bool EqualDates(DateTime d1, DateTime d2)
