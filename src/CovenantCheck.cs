@@ -258,7 +258,7 @@ namespace cz.belletix.isor.Covenants
             // unitError is never set in this method, so status U is not produced here.
             bool unitError = false;
 
-            cz.belletix.isor.BaseObjects.baseList checkResultList;
+            baseList checkOperator;
 
             
             // porovnej měny
@@ -389,20 +389,20 @@ namespace cz.belletix.isor.Covenants
                 if ((EvaluatedValue != null) && (BoundaryValue != null) && (IdOperator != null))
                 {
                     // musí jít o standardní covenant a covenant musí být spočítat
-                    checkResultList = new baseList(DB, CodeLanguage, (Int64)IdOperator);
+                    checkOperator = new baseList(DB, CodeLanguage, (Int64)IdOperator);
                     // Only the boundary is scaled by the covenant scale, not the evaluated value;
                     // e.g. BoundaryValue 5 with scale MILLION is compared as 5000000. Any other
                     // scale code leaves the multiplier at 1.
                     int mul = 1;
                     if (covScale == "THOUSAND")
-                        mul = 1000;
+                        mul = (int)DataItemScale.SCALE_THOUSAND;
                     else if (covScale == "MILLION")
-                        mul = 1000000;
+                        mul = (int)DataItemScale.SCALE_MILLION;
                     decimal bValue = (decimal)BoundaryValue * mul;
                     this.mCheckLog += " | EvaluatedValue=" + EvaluatedValue;
                     this.mCheckLog += " | BoundaryValue=" + bValue;
-                    this.mCheckLog += " | Operator=" + checkResultList.Code;
-                    switch (checkResultList.Code)
+                    this.mCheckLog += " | Operator=" + checkOperator.Code;
+                    switch (checkOperator.Code)
                     {
                         case "LESS":
                             fulfilsYES = ((decimal)EvaluatedValue < bValue);
