@@ -371,10 +371,10 @@ namespace cz.belletix.isor.Covenants
 				// suffix. For March 2024 the prefix is "FC/2024/03/".
 				if (String.IsNullOrEmpty(this.Code))
 				{
-					DateTime sd = DateTime.Now;
-					string month = sd.Month < 10 ? "0" + sd.Month.ToString() : sd.Month.ToString();
-					string beg = "FC/" + sd.Year.ToString() + "/" + month + "/";
-					Code = GenNewObjectCode(beg, 6);
+					DateTime now = DateTime.Now;
+					string month = now.Month < 10 ? "0" + now.Month.ToString() : now.Month.ToString();
+					string prefix = "FC/" + now.Year.ToString() + "/" + month + "/";
+					Code = GenNewObjectCode(prefix, 6);
 
 				}
 				mID = base.Save(saveAlways, iDUser);
@@ -550,63 +550,63 @@ namespace cz.belletix.isor.Covenants
             bool started = DB.BeginTransaction();
 			try
 			{
-				CovenantSet c = new CovenantSet(DB,CodeLanguage);
-				c.IdPlace = IdPlace;
-				c.AccountingInterval = AccountingInterval;
-				c.BusinessYearStart = BusinessYearStart;
+				CovenantSet newSet = new CovenantSet(DB,CodeLanguage);
+				newSet.IdPlace = IdPlace;
+				newSet.AccountingInterval = AccountingInterval;
+				newSet.BusinessYearStart = BusinessYearStart;
 				// An empty code makes Save generate a new one.
-				c.Code = string.Empty;
-				c.EWS = EWS;
-				c.IdAM = IdAM;
-				c.IdDataTemplate = IdDataTemplate;
-				c.IdFrequency = IdFrequency;
-				c.IdPartner = IdPartner;
-				c.IdSegment = IdSegment;
-				c.Name = Name;
-				c.Review = Review;
-				c.StateCode = "INPROCESS";
-				c.Ultim = Ultim;
-				c.UltimAccountingInterval = UltimAccountingInterval;
-				c.ValidFrom = null;
-				c.ValidTo = null;
+				newSet.Code = string.Empty;
+				newSet.EWS = EWS;
+				newSet.IdAM = IdAM;
+				newSet.IdDataTemplate = IdDataTemplate;
+				newSet.IdFrequency = IdFrequency;
+				newSet.IdPartner = IdPartner;
+				newSet.IdSegment = IdSegment;
+				newSet.Name = Name;
+				newSet.Review = Review;
+				newSet.StateCode = "INPROCESS";
+				newSet.Ultim = Ultim;
+				newSet.UltimAccountingInterval = UltimAccountingInterval;
+				newSet.ValidFrom = null;
+				newSet.ValidTo = null;
 
-				long k = c.Save(idUser);
-				if (k <= 0)
+				long savedId = newSet.Save(idUser);
+				if (savedId <= 0)
 				{
 					throw new Exception("CovenantSet save failed.");
 				}
 
-				SetIdToRelationship(0, k, "NEW_VERSION", "VERSIONING");
+				SetIdToRelationship(0, savedId, "NEW_VERSION", "VERSIONING");
 			
                 DataTable dt = GetCovenantInSets(0);
                 long id;
-				CovenantInSet v;
-				CovenantInSet v2;
+				CovenantInSet source;
+				CovenantInSet copy;
 				foreach (DataRow dr in dt.Rows)
 				{
                     id = Convert.ToInt64(dr["IdCovenantInSet"]);
-					v = new CovenantInSet(DB,CodeLanguage,id);
-					v2 = new CovenantInSet(DB,CodeLanguage);
-					v2.BoundaryValue = v.BoundaryValue;
-					v2.Description = v.Description;
-					v2.CheckDate = v.CheckDate;
-					v2.IdCovenant = v.IdCovenant;
-					v2.IdCovenantSet = c.ID;
-					v2.IdCurrency = v.IdCurrency;
-					v2.IdCheckFrequency = v.IdCheckFrequency;
-					v2.IdOperator = v.IdOperator;
-                    v2.IdPlace = IdPlace;
-					v2.IdScale = v.IdScale;
-					v2.IdUnit = v.IdUnit;
-					v2.Name = v.Name;
-					v2.Note = v.Note;
+					source = new CovenantInSet(DB,CodeLanguage,id);
+					copy = new CovenantInSet(DB,CodeLanguage);
+					copy.BoundaryValue = source.BoundaryValue;
+					copy.Description = source.Description;
+					copy.CheckDate = source.CheckDate;
+					copy.IdCovenant = source.IdCovenant;
+					copy.IdCovenantSet = newSet.ID;
+					copy.IdCurrency = source.IdCurrency;
+					copy.IdCheckFrequency = source.IdCheckFrequency;
+					copy.IdOperator = source.IdOperator;
+                    copy.IdPlace = IdPlace;
+					copy.IdScale = source.IdScale;
+					copy.IdUnit = source.IdUnit;
+					copy.Name = source.Name;
+					copy.Note = source.Note;
 					// Copied entries become valid from now and keep their original end.
-					v2.ValidFrom = DateTime.Now;
-					v2.ValidTo = v.ValidTo;
-					v2.IncludeBool = v.IncludeBool;
-					v2.IsInternalBool = v.IsInternalBool;
-					k = v2.Save(idUser);
-					if (k <= 0)
+					copy.ValidFrom = DateTime.Now;
+					copy.ValidTo = source.ValidTo;
+					copy.IncludeBool = source.IncludeBool;
+					copy.IsInternalBool = source.IsInternalBool;
+					savedId = copy.Save(idUser);
+					if (savedId <= 0)
 					{
 						throw new Exception("CovenantInSet save failed.");
 					}
@@ -617,8 +617,8 @@ namespace cz.belletix.isor.Covenants
                 if (idPartnerSuccessor > 0)
                 {
                     ParameterCollection pars = new ParameterCollection(DB);
-                    pars.AddLong("aIdCovenantSet", c.ID);
-                    pars.AddLong("aIdPartner", c.IdPartner);
+                    pars.AddLong("aIdCovenantSet", newSet.ID);
+                    pars.AddLong("aIdPartner", newSet.IdPartner);
                     pars.AddLong("aIdSuccessor", idPartnerSuccessor);
 
                     DB.ExecuteProcedure("PAC_PARTNER_FUSION.FusionByCovenantSet", pars);
@@ -627,7 +627,7 @@ namespace cz.belletix.isor.Covenants
                 }
             
 				if(started) DB.CommitTransaction();		
-				return c.ID;
+				return newSet.ID;
 			}
 			catch(Exception e)
 			{
